@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Web;
 using System.Web.Services;
 using Npgsql;
@@ -152,9 +153,9 @@ namespace RecordStorageWebService
         NpgsqlConnection connection;
 
         private String username = "appdbaccount";
-        private String password = "<password>";
+        private String password = ConfigurationManager.AppSettings["DbPassword"];
         private String database = "hackstore";
-        private String server = "203.0.113.10";
+        private String server = ConfigurationManager.AppSettings["DbServer"];
 
         private String[] create_storage = new String[] {
             "CREATE TABLE IF NOT EXISTS applications (appid varchar(40) PRIMARY KEY);",
