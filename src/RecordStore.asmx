@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" CodeBehind="RecordStore.asmx.cs" Class="RecordStorageWebService.RecordStore" %>
