@@ -55,7 +55,8 @@ namespace RecordStorageWebService
                     command.Parameters["guid"].Value = guid;
                     command.Parameters["appid"].Value = appId;
                     command.Parameters["json"].Value = obj.ToString();
-                    db.ExecuteCommand(command);
+                    if (db.ExecuteCommand(command) == 0)
+                        throw new ArgumentException("No object with guid " + guid + " is stored for this application.", "json");
                 }
 
                 if (indices != null && indices.Count > 0)

@@ -53,6 +53,9 @@ namespace RecordStorageWebService.Tests
             Assert.Equal("Jones", (String)JObject.Parse(store.RetrieveObject(appId, guid))["name"]);
             Assert.Empty(store.FindIndexedValue(appId, "name", "Smith"));
             Assert.Equal(new[] { guid }, store.FindIndexedValue(appId, "name", "Jones"));
+
+            String unknown = Guid.NewGuid().ToString();
+            Assert.Throws<ArgumentException>(() => store.StoreObject(appId, "{\"guid\": \"" + unknown + "\", \"name\": \"Brown\"}"));
         }
 
         [Fact]
