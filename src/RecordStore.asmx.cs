@@ -137,10 +137,12 @@ namespace RecordStorageWebService
                     command.Parameters["field"].Value = field;
                     command.Parameters["value"].Value = value;
                     command.Parameters["appid"].Value = appId;
-                    NpgsqlDataReader reader = db.QueryCommand(command);
-                    while (reader.Read())
+                    using (NpgsqlDataReader reader = db.QueryCommand(command))
                     {
-                        guids.Add((String) reader[0]); // return first column only
+                        while (reader.Read())
+                        {
+                            guids.Add((String) reader[0]); // return first column only
+                        }
                     }
                 }
             }
@@ -187,8 +189,8 @@ namespace RecordStorageWebService
         
         public int ExecuteSQL(String sql)
         {
-            NpgsqlCommand command = new NpgsqlCommand(sql, Connection);
-            return ExecuteCommand(command);
+            using (NpgsqlCommand command = new NpgsqlCommand(sql, Connection))
+                return ExecuteCommand(command);
         }
 
         /// <summary>
